@@ -59,7 +59,7 @@ public sealed class TokenStatusList
             zlib.Write(bytes);
         }
 
-        destination.Write(output.GetBuffer().AsSpan(0, (int)output.Length));
+        destination.Write(output.ToArray());
     }
 
     /// <summary>Reads a zlib-compressed list that decompresses to at most the given size.</summary>
