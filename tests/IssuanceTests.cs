@@ -87,19 +87,18 @@ public class IssuanceTests
     {
         using var provider = TestHost.Start();
         var contentKey = new SecretKey("content", RandomNumberGenerator.GetBytes(withRecipients ? 32 : 16));
-        var parameters = TestHost.Signed();
         var token = await provider.IssueAsync(withRecipients
             ? new CwtIssuanceParameters
             {
-                Credentials = parameters.Credentials,
-                Issuer = parameters.Issuer,
+                Credentials = TestHost.Signing,
+                Issuer = TestHost.Issuer,
                 EncryptionRecipients = new CoseRecipients(
                     CoseAlgorithm.A256GCM, [new CoseCredentials(contentKey, CoseAlgorithm.Direct)]),
             }
             : new CwtIssuanceParameters
             {
-                Credentials = parameters.Credentials,
-                Issuer = parameters.Issuer,
+                Credentials = TestHost.Signing,
+                Issuer = TestHost.Issuer,
                 EncryptionCredentials = new CoseCredentials(contentKey, CoseAlgorithm.A128GCM),
             });
 
