@@ -3,7 +3,6 @@
  * keys, by a key resolver or by a certificate chain. Also the issuer's parameter checks.
  */
 using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using Microsoft.Extensions.DependencyInjection;
 using WellaVia.Cose;
 using WellaVia.Cose.Algorithms;
@@ -21,7 +20,7 @@ public class IssuanceTests
     public async Task A_signed_token_carries_its_claims_and_headers_and_validates_by_its_certificate_chain()
     {
         using var provider = TestHost.Start();
-        var (root, leaf, leafKey) = CertificateChain();
+        var (root, leaf, leafKey) = TestHost.CertificateChain();
         var confirmation = new SecretKey("holder", ECDsa.Create(ECCurve.NamedCurves.nistP256));
         var token = await provider.IssueAsync(new CwtIssuanceParameters
         {
@@ -143,18 +142,5 @@ public class IssuanceTests
         };
 
         await Assert.ThrowsAsync<ArgumentException>(() => provider.IssueAsync(parameters));
-    }
-
-    private static (X509Certificate2 Root, X509Certificate2 Leaf, ECDsa LeafKey) CertificateChain()
-    {
-        var now = DateTimeOffset.UtcNow;
-        var rootRequest = new CertificateRequest("CN=Test Root", ECDsa.Create(ECCurve.NamedCurves.nistP256), HashAlgorithmName.SHA256);
-        rootRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
-        rootRequest.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.KeyCertSign, true));
-        var root = rootRequest.CreateSelfSigned(now.AddDays(-1), now.AddDays(1));
-        var leafKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var leaf = new CertificateRequest("CN=Test Issuer", leafKey, HashAlgorithmName.SHA256)
-            .Create(root, now.AddHours(-1), now.AddHours(1), [7]);
-        return (root, leaf, leafKey);
     }
 }

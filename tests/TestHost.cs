@@ -3,6 +3,7 @@
  * validation parameters, and a one-call issue of a signed token.
  */
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using Microsoft.Extensions.DependencyInjection;
 using WellaVia.Cose;
 using WellaVia.Cose.Algorithms;
@@ -61,4 +62,18 @@ internal static class TestHost
     public static async Task<CwtValidationResult> ValidateAsync(
         this IServiceProvider provider, byte[] token, CwtValidationParameters parameters)
         => await provider.GetRequiredService<ICwtValidator>().ValidateAsync(token, parameters, CancellationToken.None);
+
+    /// <summary>A root certificate authority and a leaf that it issued, with the leaf's key.</summary>
+    public static (X509Certificate2 Root, X509Certificate2 Leaf, ECDsa LeafKey) CertificateChain()
+    {
+        var now = DateTimeOffset.UtcNow;
+        var rootRequest = new CertificateRequest("CN=Test Root", ECDsa.Create(ECCurve.NamedCurves.nistP256), HashAlgorithmName.SHA256);
+        rootRequest.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+        rootRequest.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.KeyCertSign, true));
+        var root = rootRequest.CreateSelfSigned(now.AddDays(-1), now.AddDays(1));
+        var leafKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var leaf = new CertificateRequest("CN=Test Issuer", leafKey, HashAlgorithmName.SHA256)
+            .Create(root, now.AddHours(-1), now.AddHours(1), [7]);
+        return (root, leaf, leafKey);
+    }
 }

@@ -34,6 +34,7 @@ public class ValidationTests
     {
         using var provider = TestHost.Start();
         var now = DateTimeOffset.UtcNow;
+        var chain = fault == "untrusted certificate chain" ? TestHost.CertificateChain() : default;
         var otherKey = new SecretKey("signing", ECDsa.Create(ECCurve.NamedCurves.nistP256));
         var issued = fault switch
         {
@@ -51,6 +52,12 @@ public class ValidationTests
                 Credentials = TestHost.Signing,
                 Issuer = TestHost.Issuer,
                 EncryptionCredentials = new CoseCredentials(new SecretKey(null, new byte[16]), CoseAlgorithm.A128GCM),
+            }),
+            "untrusted certificate chain" => await provider.IssueAsync(new()
+            {
+                Credentials = new CoseCredentials(new SecretKey(null, chain.LeafKey), CoseAlgorithm.ES256),
+                Issuer = TestHost.Issuer,
+                CertificateHeaders = [chain.Leaf],
             }),
             "not CBOR" => [0xFF, 0x00],
             _ => await provider.IssueAsync(issued),
@@ -72,7 +79,7 @@ public class ValidationTests
             "lifetime above the maximum" => new() { ValidAlgorithms = rules.ValidAlgorithms, ValidIssuers = rules.ValidIssuers, ValidationKeys = rules.ValidationKeys, MaxLifetime = TimeSpan.FromHours(1) },
             "missing nbf" => new() { ValidAlgorithms = rules.ValidAlgorithms, ValidIssuers = rules.ValidIssuers, ValidationKeys = rules.ValidationKeys, RequireNotBefore = true },
             "missing required claim" => new() { ValidAlgorithms = rules.ValidAlgorithms, ValidIssuers = rules.ValidIssuers, ValidationKeys = rules.ValidationKeys, RequiredClaims = [new CoseLabel(7)] },
-            "untrusted certificate chain" => new() { ValidAlgorithms = rules.ValidAlgorithms, ValidIssuers = rules.ValidIssuers, CertificateChainPolicy = new() { TrustAnchors = [SelfSigned()] } },
+            "untrusted certificate chain" => new() { ValidAlgorithms = rules.ValidAlgorithms, ValidIssuers = rules.ValidIssuers, CertificateChainPolicy = new() { TrustAnchors = [TestHost.CertificateChain().Root] } },
             _ => rules,
         };
 
@@ -157,9 +164,4 @@ public class ValidationTests
         };
         return CoseSign1Message.SignEmbedded(writer.Encode(), new CoseSigner(TestHost.SigningKey.ECDsa!, HashAlgorithmName.SHA256, headers));
     }
-
-    private static System.Security.Cryptography.X509Certificates.X509Certificate2 SelfSigned()
-        => new System.Security.Cryptography.X509Certificates.CertificateRequest(
-                "CN=Other Root", ECDsa.Create(ECCurve.NamedCurves.nistP256), HashAlgorithmName.SHA256)
-            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
 }
