@@ -43,12 +43,12 @@ internal sealed class CwtMetrics
         ]
     };
 
-    public static ActivitySource ActivitySource { get; } = new("WellaVia.Cwt");
+    public static ActivitySource ActivitySource { get; } = new(CwtTelemetry.ActivitySourceName);
 
     public CwtMetrics(IMeterFactory? meterFactory)
     {
         // Without a meter factory, the meter is null, and so is each recorder's histogram.
-        var meter = meterFactory?.Create("WellaVia.Cwt");
+        var meter = meterFactory?.Create(CwtTelemetry.MeterName);
 
         Issue = CreateRecorder(meter, "wellavia.cwt.issue", "The duration of a CWT issuance.");
         Validate = CreateRecorder(meter, "wellavia.cwt.validate", "The duration of a CWT validation.");

@@ -20,24 +20,24 @@ internal readonly record struct CwtOperationMeasurement
 
     public long StartTimestamp { get; init; }
 
-    public void RecordSuccess() => Record("success", null);
+    public void RecordSuccess() => Record(CwtMetrics.Success, null);
 
-    public void RecordFailure(string failureCode) => Record("failure", failureCode);
+    public void RecordFailure(string failureCode) => Record(CwtMetrics.Failure, failureCode);
 
     public void RecordException(Exception exception, string? failureCode, CancellationToken cancellationToken)
     {
-        var errorType = exception.GetType().FullName ?? "_OTHER";
+        var errorType = exception.GetType().FullName ?? CwtMetrics.Other;
 
         // The outcome is canceled only when this call's own token asked for cancellation; an
         // OperationCanceledException with an untouched token counts as a failure.
         if (exception is OperationCanceledException && cancellationToken.IsCancellationRequested)
         {
-            Record("canceled", errorType);
+            Record(CwtMetrics.Canceled, errorType);
         }
         else
         {
             // A failure code found by the caller takes precedence over the exception's type name.
-            Record("failure", failureCode ?? errorType);
+            Record(CwtMetrics.Failure, failureCode ?? errorType);
         }
     }
 
@@ -47,11 +47,11 @@ internal readonly record struct CwtOperationMeasurement
         {
             if (activity.IsAllDataRequested)
             {
-                activity.SetTag("wellavia.jose.outcome", outcome);
+                activity.SetTag(CwtMetrics.OutcomeAttribute, outcome);
 
                 if (errorType is not null)
                 {
-                    activity.SetTag("error.type", errorType);
+                    activity.SetTag(CwtMetrics.ErrorTypeAttribute, errorType);
                 }
             }
 
@@ -73,13 +73,13 @@ internal readonly record struct CwtOperationMeasurement
 
         var tags = new TagList
         {
-            { "wellavia.cose.algorithm", Algorithm },
-            { "wellavia.jose.outcome", outcome },
+            { CwtMetrics.AlgorithmAttribute, Algorithm },
+            { CwtMetrics.OutcomeAttribute, outcome },
         };
 
         if (errorType is not null)
         {
-            tags.Add("error.type", errorType);
+            tags.Add(CwtMetrics.ErrorTypeAttribute, errorType);
         }
 
         // This is the elapsed time since Start stamped the timestamp; for example, 0.25 seconds is

@@ -28,7 +28,7 @@ internal sealed class CwtOperationRecorder(Histogram<double> histogram, string s
 
         if (activity is { IsAllDataRequested: true })
         {
-            activity.SetTag("wellavia.cose.algorithm", algorithm);
+            activity.SetTag(CwtMetrics.AlgorithmAttribute, algorithm);
         }
 
         return new CwtOperationMeasurement
