@@ -63,7 +63,7 @@ internal static class CwtClaimsReader
 
     private static List<string> ReadAudiences(IReadOnlyDictionary<CoseLabel, CoseValue> claims)
     {
-        if (!claims.TryGetValue((CoseLabel)3L, out var value))
+        if (!claims.TryGetValue(CwtClaimLabels.Audience, out var value))
         {
             // Absence gives an empty list rather than null, so callers can enumerate without a
             // null check.
@@ -84,17 +84,17 @@ internal static class CwtClaimsReader
         }
 
         // Capacity is known (array.Count).
-        var choices = new List<string>(array.Count);
-        foreach (var choice in array)
+        var audiences = new List<string>(array.Count);
+        foreach (var audience in array)
         {
-            if (!choice.TryGetTextString(out var text))
+            if (!audience.TryGetTextString(out var text))
             {
                 throw Invalid("aud");
             }
 
-            choices.Add(text);
+            audiences.Add(text);
         }
-        return choices;
+        return audiences;
     }
 
     private static DateTimeOffset? ReadNumericDate(
@@ -114,8 +114,8 @@ internal static class CwtClaimsReader
         }
 
         // This is reached when the value is not an integer or its integer date was rejected.
-        if (value.TryGetDouble(out var seconds64d) &&
-            Jose.Json.DateCoercion.TryFromNumericDate(seconds64d, out date))
+        if (value.TryGetDouble(out var fractionalSeconds) &&
+            Jose.Json.DateCoercion.TryFromNumericDate(fractionalSeconds, out date))
         {
             return date;
         }
@@ -168,18 +168,18 @@ internal static class CwtClaimsReader
 
         // A map without member 1 is accepted and treated like an absent claim, even if it has
         // other members.
-        if (!map.TryGetValue((CoseLabel)1L, out var kty))
+        if (!map.TryGetValue((CoseLabel)1L, out var coseKey))
         {
             // No COSE_Key member: there is no confirmation key to return.
             return null;
         }
 
-        if (!kty.IsMap)
+        if (!coseKey.IsMap)
         {
             throw Invalid("cnf");
         }
 
         // Returns the raw encoded key map, and it is not parsed into a key here.
-        return kty.EncodedValue;
+        return coseKey.EncodedValue;
     }
 }

@@ -43,11 +43,11 @@ internal static class CwtClaimsWriter
         if (parameters.Audiences.Count == 1)
         {
             // RFC 8392 also permits a bare string for a single audience.
-            claims[(CoseLabel)3L] = CoseValue.FromTextString(parameters.Audiences[0]);
+            claims[CwtClaimLabels.Audience] = CoseValue.FromTextString(parameters.Audiences[0]);
         }
         else if (parameters.Audiences.Count > 1)
         {
-            claims[(CoseLabel)3L] = CoseValue.FromTextStrings(parameters.Audiences);
+            claims[CwtClaimLabels.Audience] = CoseValue.FromTextStrings(parameters.Audiences);
         }
 
         if (parameters.ExpiresAt is { } exp)

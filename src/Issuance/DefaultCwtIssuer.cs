@@ -109,7 +109,7 @@ internal class DefaultCwtIssuer(
         var claims = CwtClaimsWriter.Build(parameters, now, Serializer, KeyConverter);
         var payload = Serializer.EncodeMap(claims);
 
-        var protectedHeaders = new CoseEncodingOptions
+        var encodingOptions = new CoseEncodingOptions
         {
             // The 'typ' header parameter has the label 16.
             ProtectedHeaders = parameters.TokenType is not null
@@ -123,9 +123,9 @@ internal class DefaultCwtIssuer(
         var message =
             parameters.Credentials.Algorithm.Kind == CoseAlgorithmKind.Signature
                 ? await Serializer.EncodeSign1Async(
-                    payload, parameters.Credentials, protectedHeaders, cancellationToken).ConfigureAwait(false)
+                    payload, parameters.Credentials, encodingOptions, cancellationToken).ConfigureAwait(false)
 
-                : Serializer.EncodeMac0(payload, parameters.Credentials, protectedHeaders);
+                : Serializer.EncodeMac0(payload, parameters.Credentials, encodingOptions);
 
         var encoded = message;
 
